@@ -1,0 +1,12 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Sec;
+
+namespace PcStreamTransfer {
+    /// <summary>
+    /// Snapshot sends these names lower-cased, so renaming one changes the wire text.
+    /// </summary>
+    public enum TState { Waiting, Running, Paused, Interrupted, Done, Failed, Rejected, Cancelled }
+}
