@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Sec;
 
 namespace PcStreamSecure {
     static class Helper {

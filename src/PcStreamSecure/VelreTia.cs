@@ -51,7 +51,7 @@ namespace PcStreamSecure
                 string full = Path.GetFullPath(file);
                 // The trailing separator keeps a sibling such as "state2" from passing as "state";
                 // GetFullPath has already resolved any ".." segments.
-                string st = Path.GetFullPath(stateDir).TrimEnd('\\') + "\\";
+                string st = Path.GetFullPath(stateDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 return full.StartsWith(st, StringComparison.OrdinalIgnoreCase)
                     && Path.GetFileName(full).StartsWith("apply-");
             }
@@ -352,5 +352,33 @@ namespace PcStreamSecure
             try { lock (gate) { var all = File.ReadAllLines(path); return all.Skip(Math.Max(0, all.Length - last)).ToArray(); } }
             catch (IOException) { return new string[0]; } catch (UnauthorizedAccessException) { return new string[0]; }
         }
+    }
+
+    /// <summary>
+    /// What a session lets through, sent as a single policy line.
+    /// </summary>
+    public struct EnginePermissions
+    {
+        public bool Mouse;
+        public bool Keyboard;
+        public bool Gamepad;
+        /// <summary>
+        /// None has every flag false, so its Line is "policy 0 0 0"; mouse plus gamepad gives
+        /// "policy 1 0 1".
+        /// </summary>
+        public static readonly EnginePermissions None = new EnginePermissions();
+
+        // mouse/keyboard/gamepad, as 1/0 words
+        public string Line() { return "policy " + (Mouse ? 1 : 0) + " " + (Keyboard ? 1 : 0) + " " + (Gamepad ? 1 : 0); }
+    }
+
+    public sealed class SessionInfo
+    {
+        public string DeviceId = "";
+        public string DeviceName = "";
+        public DateTime StartedUtc;
+        public long SecondsLeft;
+        public string Network = "";
+        public bool Streaming;
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using Sec;
 
 namespace PcStreamTransfer {
     /// <summary>

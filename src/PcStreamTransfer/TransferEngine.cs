@@ -106,6 +106,8 @@ namespace PcStreamTransfer
             // \\srv\share\a becomes \\?\UNC\srv\share\a. Paths that already carry the prefix are
             // returned as they are.
             p = System.IO.Path.GetFullPath(p);
+            // Other systems have no such prefix: the full path as it is.
+            if (System.IO.Path.DirectorySeparatorChar != '\\') return p;
             if (!p.StartsWith("\\\\")) return "\\\\?\\" + p;
             if (!p.StartsWith("\\\\?\\")) return "\\\\?\\UNC\\" + p.Substring(2);
             return p;
@@ -117,12 +119,12 @@ namespace PcStreamTransfer
             // Each folder on the way down must be a real folder, not a link or a file. With create
             // set, missing ones are made. The last part is not checked here.
             if (ManifestRules.CheckPath(rel) != null) throw new IOException("unsafe path");
-            string root = System.IO.Path.GetFullPath(dest).TrimEnd('\\');
+            string root = System.IO.Path.GetFullPath(dest).TrimEnd(System.IO.Path.DirectorySeparatorChar);
             string[] parts = rel.Split('/');
             string cur = root;
             for (int i = 0; i < parts.Length - 1; i++)
             {
-                cur = cur + "\\" + parts[i];
+                cur = cur + System.IO.Path.DirectorySeparatorChar + parts[i];
                 if (System.IO.Directory.Exists(L(cur)))
                 {
                     if ((File.GetAttributes(L(cur)) & FileAttributes.ReparsePoint) != 0)
@@ -133,10 +135,10 @@ namespace PcStreamTransfer
                 else if (create)
                     System.IO.Directory.CreateDirectory(L(cur));
             }
-            string final = cur + "\\" + parts[parts.Length - 1];
+            string final = cur + System.IO.Path.DirectorySeparatorChar + parts[parts.Length - 1];
             // Example: dest C:\In and rel "a/b.txt" give C:\In\a\b.txt. The result has no \\?\
             // prefix, so callers wrap it with L.
-            if (!System.IO.Path.GetFullPath(final).StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!System.IO.Path.GetFullPath(final).StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("unsafe path");
             return final;
         }
@@ -147,7 +149,8 @@ namespace PcStreamTransfer
             try
             {
                 // Zone 3 in the Zone.Identifier stream. Returns false rather than throwing where
-                // that stream cannot be written.
+                // that stream cannot be written, or where the file system has no such streams.
+                if (System.IO.Path.DirectorySeparatorChar != '\\') return false;
                 using (var s = new FileStream(L(final) + ":Zone.Identifier",
                         FileMode.Create, FileAccess.Write, FileShare.None))
                 {
@@ -192,7 +195,7 @@ namespace PcStreamTransfer
             string ext = System.IO.Path.GetExtension(path);
             for (int n = 1; ; n++)
             {
-                string p = dir + "\\" + stem + " (" + n + ")" + ext;
+                string p = dir + System.IO.Path.DirectorySeparatorChar + stem + " (" + n + ")" + ext;
                 if (!File.Exists(L(p)) && !Directory.Exists(L(p))) return p;
             }
         }
@@ -573,7 +576,7 @@ namespace PcStreamTransfer
 
             foreach (var f0 in folders ?? new string[0])
             {
-                string root = System.IO.Path.GetFullPath(f0).TrimEnd('\\');
+                string root = System.IO.Path.GetFullPath(f0).TrimEnd(System.IO.Path.DirectorySeparatorChar);
                 string top = System.IO.Path.GetFileName(root);
                 var stack = new Stack<string>();
                 stack.Push(root);
@@ -600,7 +603,7 @@ namespace PcStreamTransfer
             // A single file is named by its path, a folder send by the first folder's name, and
             // anything else by its count, such as "3 files".
             m.name = m.files.Count == 1 ? m.files[0].p
-                : (folders != null && folders.Any() ? System.IO.Path.GetFileName(System.IO.Path.GetFullPath(folders.First()).TrimEnd('\\'))
+                : (folders != null && folders.Any() ? System.IO.Path.GetFileName(System.IO.Path.GetFullPath(folders.First()).TrimEnd(System.IO.Path.DirectorySeparatorChar))
                                                      : m.files.Count + " files");
 
             Transfer t;
