@@ -1364,6 +1364,8 @@ namespace PcStreamTransfer
                 {
                     for (int i = 0; i < t.FileCount; i++)
                     {
+                        // Chunks still in flight are dropped quietly, as for a failed file.
+                        t.Aborted[i] = true;
                         // Finished files stay. Only unfinished part files are deleted.
                         if (t.DoneFiles.Contains(i)) continue;
                         try { string p = PartPath(t, i, false); if (File.Exists(L(p))) File.Delete(L(p)); } catch { }
