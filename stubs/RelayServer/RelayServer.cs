@@ -4,7 +4,7 @@
 // /ws/<64 hex>. It speaks what the project's clients speak: setPeerStatus, list, startSession
 // (sessionStarted to the asker, startSession to the producer), peer and endSession passed to the
 // session's other side, ping -> pong; a peer that leaves ends its sessions; with --require VERSION
-// a client whose v= tag differs gets {"type":"update"} and is let go.
+// a client whose v= tag differs gets {"type":"update"} first.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -93,10 +93,7 @@ namespace PcStreamRelayServer
                     me = new Peer { Id = Sec.Hex(Sec.Random(8)), Room = path.Substring(4, 64), Ws = ws };
                     var tag = Regex.Match(path, "[?&]v=([^&]*)");
                     if (require != null && (!tag.Success || Uri.UnescapeDataString(tag.Groups[1].Value) != require))
-                    {
                         ws.Send(Sec.Json.Serialize(new Dictionary<string, object> { { "type", "update" }, { "version", require } }));
-                        return;
-                    }
                     lock (gate) peers.Add(me);
                     string text;
                     while ((text = ws.Receive()) != null)
