@@ -120,6 +120,40 @@ namespace PcStreamSecure.Tests
         public void Dispose() { Gate.Dispose(); }
     }
 
+    /// <summary>A loopback TCP forwarder whose connections the test can cut, as a lost network would.</summary>
+    sealed class Forwarder : IDisposable
+    {
+        readonly TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        readonly List<TcpClient> open = new List<TcpClient>();
+        public readonly int Port;
+
+        public Forwarder(int target)
+        {
+            l.Start();
+            Port = ((IPEndPoint)l.LocalEndpoint).Port;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var a = l.AcceptTcpClient();
+                        var b = new TcpClient();
+                        b.Connect(IPAddress.Loopback, target);
+                        lock (open) { open.Add(a); open.Add(b); }
+                        Task.Run(() => { try { a.GetStream().CopyTo(b.GetStream()); } catch (Exception) { } b.Close(); });
+                        Task.Run(() => { try { b.GetStream().CopyTo(a.GetStream()); } catch (Exception) { } a.Close(); });
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Cut() { lock (open) { foreach (var c in open) c.Close(); open.Clear(); } }
+
+        public void Dispose() { l.Stop(); Cut(); }
+    }
+
     /// <summary>The helper as the shell runs it: a process driven one line at a time.</summary>
     sealed class HelperProc : IDisposable
     {
@@ -164,6 +198,17 @@ namespace PcStreamSecure.Tests
 
         public string Expect(string prefix, int ms = 30000) { return Expect(l => l.StartsWith(prefix), ms); }
 
+        /// <summary>Asks again, as the shell does, until the answer comes: nothing is asked while an operation ends.</summary>
+        public string Ask(string order, string prefix)
+        {
+            for (int i = 0; ; i++)
+            {
+                Say(order);
+                try { return Expect(prefix, 1500); }
+                catch (Xunit.Sdk.XunitException) { if (i == 10) throw; }
+            }
+        }
+
         public int Exit(int ms = 15000) { Assert.True(p.WaitForExit(ms)); return p.ExitCode; }
 
         public void Dispose() { try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { } p.Dispose(); }
@@ -188,15 +233,20 @@ namespace PcStreamSecure.Tests
         }
 
         /// <summary>Pairs a helper with this PC: link, pending, approval.</summary>
-        public void Pair(HelperProc h, string rights = "mk", string link = null)
+        public string Pair(HelperProc h, string rights = "mk", Func<string, string> link = null)
         {
             Assert.Equal("ok", Order("password secret"));
-            h.Say("PAIR " + (link ?? Order("code 4321").Substring(5)));
+            string shown = Order("code 4321").Substring(5);
+            h.Say("PAIR " + (link == null ? shown : link(shown)));
             h.Expect("STATE approval");
             string id = null;
             T.Until(() => (id = Order("pending")).StartsWith("PENDING ") && id != "PENDING none");
-            Assert.Equal("ok", Order("approve " + id.Split(' ')[1] + " " + rights));
+            id = id.Split(' ')[1];
+            Assert.Equal("ok", Order("approve " + id + " " + rights));
             h.Expect("PAIRED ");
+            // The pairing is over once its file side is open.
+            h.Expect("FILEDEST ");
+            return id;
         }
 
         public void Dispose() { Host.Dispose(); }
