@@ -192,7 +192,7 @@ namespace PcStreamSecure.Tests
                 bool direct;
                 Tunnel.Login(DeviceDial.Open(new DeviceConfig { hostId = host.Host.Id.Id, lan = "127.0.0.1:" + host.Host.LanPort }, out direct).Stream, T.DeviceId(), host.Host.Id.Id, () => "secret");
                 Thread.Sleep(1100);
-                Assert.Equal("PCSTATUS busy\tTest device\t", h.Ask("STATUS", "PCSTATUS"));
+                Assert.Equal("PCSTATUS busy\tTest device\t", h.Ask("STATUS", "PCSTATUS busy"));
             }
         }
 
