@@ -188,7 +188,6 @@ namespace PcStreamSecure.Tests
 
                 // Another device holds the session.
                 Apply(host, d => d.devices.Add(T.Rights(T.DeviceId(), "m")));
-                Assert.Equal("ok", host.Order("password secret"));
                 bool direct;
                 Tunnel.Login(DeviceDial.Open(new DeviceConfig { hostId = host.Host.Id.Id, lan = "127.0.0.1:" + host.Host.LanPort }, out direct).Stream, T.DeviceId(), host.Host.Id.Id, () => "secret");
                 Thread.Sleep(1100);

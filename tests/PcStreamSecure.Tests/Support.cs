@@ -107,6 +107,8 @@ namespace PcStreamSecure.Tests
             string me = T.DeviceId();
             pc.Commit(d => { d.devices.Add(T.Rights(me, rights)); if (policy != null) policy(d.policy); }, Password.MakeVerifier("secret"));
             T.Until(() => pc.Gate.FindDevice(me) != null);
+            // The password's epoch is written just after the devices: let the gate read both.
+            Thread.Sleep(600);
             return pc;
         }
 
