@@ -30,7 +30,7 @@ namespace PcStreamSecure
                 File.WriteAllBytes(file, ProtectedData.Protect(pfx, null, DataProtectionScope.CurrentUser));
             }
             byte[] raw = ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser);
-            var cert = X509CertificateLoader.LoadPkcs12(raw, "", X509KeyStorageFlags.Exportable);
+            var cert = X509CertificateLoader.LoadPkcs12(raw, "");
             return new Identity { Cert = cert, Id = Sec.CertId(cert.RawData) };
         }
     }
