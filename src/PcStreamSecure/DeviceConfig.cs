@@ -72,6 +72,7 @@ namespace PcStreamSecure
         /// <summary>Removes the pairing and this device's identity.</summary>
         public static void Forget()
         {
+            if (!Directory.Exists(Dir)) return;
             File.Delete(ConfigFile);
             File.Delete(IdentityFile);
         }

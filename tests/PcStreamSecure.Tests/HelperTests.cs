@@ -33,6 +33,8 @@ namespace PcStreamSecure.Tests
         public void Start_makes_an_identity_once_and_forget_drops_it()
         {
             string data = T.Dir();
+            // Nothing to forget yet.
+            using (var h = new HelperProc(data, "--forget")) Assert.Equal(0, h.Exit());
             using (var h = new HelperProc(data))
             {
                 h.Expect("STATE unpaired");
