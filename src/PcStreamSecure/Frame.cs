@@ -33,27 +33,16 @@ namespace PcStreamSecure
         public static Dictionary<string, object> Read(Stream s)
         {
             var h = new byte[4];
-            Exact(s, h);
+            PcStreamTransfer.Wire.ReadExact(s, h, 0, 4);
             int n = (h[0] << 24) | (h[1] << 16) | (h[2] << 8) | h[3];
             if (n <= 0 || n > Max) throw new Refused("frame");
             var b = new byte[n];
-            Exact(s, b);
+            PcStreamTransfer.Wire.ReadExact(s, b, 0, n);
             Dictionary<string, object> m;
             try { m = Sec.Json.DeserializeObject(Encoding.UTF8.GetString(b)) as Dictionary<string, object>; }
             catch (ArgumentException) { m = null; }
             if (m == null) throw new Refused("frame");
             return m;
-        }
-
-        static void Exact(Stream s, byte[] b)
-        {
-            int got = 0;
-            while (got < b.Length)
-            {
-                int r = s.Read(b, got, b.Length - got);
-                if (r <= 0) throw new EndOfStreamException();
-                got += r;
-            }
         }
 
         /// <summary>{ "t": t, k1: v1, k2: v2, ... }</summary>
