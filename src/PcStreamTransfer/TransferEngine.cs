@@ -1208,19 +1208,25 @@ namespace PcStreamTransfer
 
             try
             {
-                t.Part.Write(b, 60, n);
-                if (t.Side != null) t.Side.Write(sha, 0, 32);
-                t.Pos += n;
-                Interlocked.Add(ref t.DoneBytes, n);
-                Interlocked.Add(ref t.ChunkBytesReceived, n);
-                // Every 64 chunks (up to 256 MiB) the buffers are flushed, and the file fails if
-                // the drive cannot hold even one more chunk of this size.
-                if (++t.ChunksSinceCheck >= 64)     // every 64 chunks, a look at the disk
+                // Under the lock ClosePart takes: a chunk whose part file a cancel on another
+                // thread closed meanwhile is dropped.
+                lock (t)
                 {
-                    t.ChunksSinceCheck = 0;
-                    t.Part.Flush();
-                    if (t.Side != null) t.Side.Flush();
-                    if (FreeSpace(t.Dest) < n) throw new IOException("The destination drive is full.");
+                    if (t.Part == null) return;
+                    t.Part.Write(b, 60, n);
+                    if (t.Side != null) t.Side.Write(sha, 0, 32);
+                    t.Pos += n;
+                    Interlocked.Add(ref t.DoneBytes, n);
+                    Interlocked.Add(ref t.ChunkBytesReceived, n);
+                    // Every 64 chunks (up to 256 MiB) the buffers are flushed, and the file fails if
+                    // the drive cannot hold even one more chunk of this size.
+                    if (++t.ChunksSinceCheck >= 64)     // every 64 chunks, a look at the disk
+                    {
+                        t.ChunksSinceCheck = 0;
+                        t.Part.Flush();
+                        if (t.Side != null) t.Side.Flush();
+                        if (FreeSpace(t.Dest) < n) throw new IOException("The destination drive is full.");
+                    }
                 }
             }
             catch (IOException ex) { ClosePart(t, false); Result(c, t, index, false, ex.Message); }
@@ -1359,13 +1365,14 @@ namespace PcStreamTransfer
             }
             else
             {
+                // Chunks still in flight are dropped quietly, as for a failed file. Marked before
+                // the part file closes, so a chunk that arrives after the close is not out of order.
+                for (int i = 0; i < t.FileCount; i++) t.Aborted[i] = true;
                 ClosePart(t, false);
                 if (t.Dest.Length > 0)
                 {
                     for (int i = 0; i < t.FileCount; i++)
                     {
-                        // Chunks still in flight are dropped quietly, as for a failed file.
-                        t.Aborted[i] = true;
                         // Finished files stay. Only unfinished part files are deleted.
                         if (t.DoneFiles.Contains(i)) continue;
                         try { string p = PartPath(t, i, false); if (File.Exists(L(p))) File.Delete(L(p)); } catch { }
