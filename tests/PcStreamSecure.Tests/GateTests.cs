@@ -49,7 +49,8 @@ namespace PcStreamSecure.Tests
                 pc.Commit(s => s.devices.Add(T.Rights((string)d["id"], "mk")));
                 Assert.True(pairing.Wait(10000));
                 Assert.Equal("Den PC", cfg.name);
-                Assert.Empty(pc.Gate.PendingDevices());
+                // The gate sends "paired" before it deletes the pending file.
+                T.Until(() => !pc.Gate.PendingDevices().Any(), what: "pending list emptied");
             }
         }
 

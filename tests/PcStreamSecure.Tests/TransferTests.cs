@@ -196,8 +196,12 @@ namespace PcStreamSecure.Tests
             T.Until(() => t.State == TState.Running && t.DoneBytes > 0);
             e.Pc.Pause(t.Id);
             e.Both(t, TState.Paused);
+            // Pause takes hold at a chunk boundary: a chunk already past the sender's pause gate
+            // still lands, so the reading is taken once it has.
+            Thread.Sleep(1500);
             T.Until(() => Interlocked.Read(ref t.LiveBytes) == 0);
             long done = Interlocked.Read(ref t.DoneBytes);
+            Assert.True(done < t.Total);
             Thread.Sleep(1500);
             Assert.Equal(done, Interlocked.Read(ref t.DoneBytes));
             e.Pc.Resume(t.Id);
