@@ -627,10 +627,10 @@ namespace PcStreamSecure
             string device = "";
             try
             {
-                // A stalled handshake, SRP exchange or pairing wait would otherwise hold one of
-                // the MaxHandshakes slots forever. After 25 s this closes the raw stream under it,
-                // which makes the pending read throw. It is disposed only once a session is
-                // attached.
+                // A stalled handshake or SRP exchange would otherwise hold one of the
+                // MaxHandshakes slots forever. After 25 s this closes the raw stream under it,
+                // which makes the pending read throw. It is disposed once a session is attached,
+                // and before a pairing request, whose wait for the owner has its own deadline.
                 guard = new Timer(_ => { try { net.Close(); } catch (IOException) { } },
                     null, HandshakeSeconds * 1000, Timeout.Infinite);
                 // The callback accepts any client that shows a certificate, with no chain or name
@@ -653,7 +653,7 @@ namespace PcStreamSecure
                 // Pairing and status requests must pass these too.
                 if (viaRelay && !d0.policy.InternetOn()) { Deny(ssl, w, device, "internet-off", network); return; }
                 if (!viaRelay && !LanOpen) { Deny(ssl, w, device, "lan-off", network); return; }
-                if (mode == "pair") { Pair(ssl, w, device, hello, network); return; }
+                if (mode == "pair") { guard.Dispose(); guard = null; Pair(ssl, w, device, hello, network); return; }
                 if (mode == "status") {
                     // Paired devices only, and one small frame.
                     if (DeviceOf(d0, device) == null)
@@ -837,7 +837,14 @@ namespace PcStreamSecure
 
             // The credential epoch is recorded here. Enforce ends the session as soon as the store
             // shows another epoch, and End sets it back to 0, which means "not tracking".
-            lock (gate) { live = l; epochSeen = d.epoch; }
+            lock (gate)
+            {
+                // Another device may have signed in while this one waited outside the lock.
+                if (live != null && !Sec.SameHex(live.Device, device))
+                { Audit.Add("connection-denied", device, "another session active: " + network);
+                  Frame.Write(s, w, Frame.Msg("denied", "why", "another-session")); return null; }
+                live = l; epochSeen = d.epoch;
+            }
             AskPhoneScreen(device, hello);
             Grant(l, d, dv);
             Audit.Add("session-start", device, dv.name + ": " + network);
@@ -1000,7 +1007,8 @@ namespace PcStreamSecure
             int reconnect = d == null ? 0 : d.policy.reconnectSeconds;
             // Without a ticket, or with reconnect switched off, the loss ends the session.
             // Otherwise the session stays, without a tunnel, for the reconnect window.
-            if (l.TicketHash == null || reconnect <= 0) End("connection-lost", sid != null);
+            // End is given the stream's id back, so it stops the engine and sets the ending grace.
+            if (l.TicketHash == null || reconnect <= 0) { l.Sid = sid; End("connection-lost", sid != null); }
             else
             {
                 // For example, reconnectSeconds = 30 lets a resume in until now + 30,000 ms.

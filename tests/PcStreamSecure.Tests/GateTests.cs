@@ -46,6 +46,8 @@ namespace PcStreamSecure.Tests
                 Assert.Equal(T.DeviceId(), d["id"]);
                 Assert.Equal("Phone", d["name"]);
 
+                // The owner takes longer than a handshake may.
+                System.Threading.Thread.Sleep((Gate.HandshakeSeconds + 1) * 1000);
                 pc.Commit(s => s.devices.Add(T.Rights((string)d["id"], "mk")));
                 Assert.True(pairing.Wait(10000));
                 Assert.Equal("Den PC", cfg.name);
