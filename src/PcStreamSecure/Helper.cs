@@ -90,8 +90,10 @@ namespace PcStreamSecure {
                         : "ERROR failed:" + e.GetType().Name);
                     op.Say(Idle());
                 } finally {
-                    // Release only if this attempt is still the current one.
-                    lock (opLock) { if (ReferenceEquals(current, op)) current = null; }
+                    // Release only if this attempt is still the current one. One that ended on its
+                    // own also stops the file link a held session kept for its reconnect.
+                    bool mine; lock (opLock) { mine = ReferenceEquals(current, op); if (mine) current = null; }
+                    if (mine) StopFiles();
                 }
             });
             th.IsBackground = true; th.Name = "helper-op"; th.Start();

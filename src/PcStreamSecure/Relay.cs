@@ -35,7 +35,7 @@ namespace PcStreamSecure
 
         public Relay(Gate gate, string[] uris) { this.gate = gate; this.uris = uris; }
         public volatile string Status = "Off";
-        long lastListAnswer;            // when the server last answered a ping or a list
+        long lastListAnswer;            // when the server last sent anything: a message, or the answer to a ping or a list
         volatile bool updateWanted;     // the server wants a newer build - wait much longer before trying again
         bool listTried;                 // a list is asked once after the server has been quiet for two minutes
 
@@ -111,6 +111,8 @@ namespace PcStreamSecure
                             if (Environment.TickCount - lastListAnswer > LinkIdle * 1000) throw new IOException("the server stopped answering");
                         }
                         r = t.Result;
+                        // Whatever arrives shows the server is still there, however busy the link.
+                        lastListAnswer = Environment.TickCount;
                         if (r.MessageType == WebSocketMessageType.Close) return;
                         ms.Write(buf, 0, r.Count);
                         // A message over 512 KiB drops the whole connection, not just that

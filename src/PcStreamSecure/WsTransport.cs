@@ -212,8 +212,12 @@ namespace PcStreamSecure {
             }
         }
 
-        /// <summary>Unblocks a Read that is still waiting</summary>
-        protected override void Dispose(bool d) { lock (q) { closed = true; System.Threading.Monitor.PulseAll(q); } if (flushTimer != null) flushTimer.Dispose(); base.Dispose(d); }
+        /// <summary>Unblocks a Read that is still waiting, and sends what a batch still holds</summary>
+        protected override void Dispose(bool d) {
+            lock (q) { closed = true; System.Threading.Monitor.PulseAll(q); } if (flushTimer != null) flushTimer.Dispose();
+            try { lock (wl) SendPending(); } catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
+            base.Dispose(d);
+        }
 
         /// <summary>
         /// Unbatched writes hold nothing back, so there is nothing to flush.
@@ -312,7 +316,8 @@ namespace PcStreamSecure {
                     if (TestTamper != null) text = TestTamper(text);
                     // the viewer may not have connected yet
                     for (int i = 0; i < 100 && viewer == null && !stop; i++) Thread.Sleep(50);
-                    if (viewer != null) viewer.Send(text);
+                    // A viewer that has gone (a reload) loses the message, not the session.
+                    if (viewer != null) { try { viewer.Send(text); } catch (Exception e) when (e is IOException || e is ObjectDisposedException) { } }
                 }
             } catch (Exception e) when (e is IOException || e is Refused || e is ObjectDisposedException || e is InvalidOperationException) {
             }

@@ -29,6 +29,16 @@ namespace PcStreamSecure.Tests
             Thread.Sleep(600);
         }
 
+        /// <summary>The viewer page's next message of this type, the others skipped.</summary>
+        static Dictionary<string, object> Next(WsPeer page, string type)
+        {
+            while (true)
+            {
+                var m = (Dictionary<string, object>)Sec.Json.DeserializeObject(page.Receive());
+                if (Frame.Str(m, "type") == type) return m;
+            }
+        }
+
         [Fact]
         public void Start_makes_an_identity_once_and_forget_drops_it()
         {
@@ -113,14 +123,7 @@ namespace PcStreamSecure.Tests
                 {
                     c.Connect(IPAddress.Loopback, uri.Port);
                     var page = WsPeer.Connect(c.GetStream(), uri.AbsolutePath);
-                    Func<string, Dictionary<string, object>> next = type =>
-                    {
-                        while (true)
-                        {
-                            var m = (Dictionary<string, object>)Sec.Json.DeserializeObject(page.Receive());
-                            if (Frame.Str(m, "type") == type) return m;
-                        }
-                    };
+                    Func<string, Dictionary<string, object>> next = type => Next(page, type);
                     next("welcome");
                     page.Send("{\"type\":\"setPeerStatus\",\"roles\":[\"listener\"],\"meta\":null}");
                     next("peerStatusChanged");
@@ -133,6 +136,13 @@ namespace PcStreamSecure.Tests
                     Assert.Equal(sid, offer["sessionId"]);
                     page.Send("{\"type\":\"peer\",\"sessionId\":\"" + sid + "\",\"sdp\":{\"type\":\"answer\",\"sdp\":\"v=0 viewer\"}}");
                     host.Printed(l => l.StartsWith("ENGINE got") && l.Contains("v=0 viewer"));
+
+                    // A second page opens and closes again, as a reload does. The answer to this
+                    // list goes to it after it has gone, and the session goes on: the rights change
+                    // below still reaches the shell.
+                    using (var gone = new TcpClient()) { gone.Connect(IPAddress.Loopback, uri.Port); WsPeer.Connect(gone.GetStream(), uri.AbsolutePath).Receive(); }
+                    Thread.Sleep(500);
+                    page.Send("{\"type\":\"list\"}");
                 }
 
                 // The owner changes the rights; the shell hears of it.
@@ -156,6 +166,19 @@ namespace PcStreamSecure.Tests
                 h.Expect(l => l == "URI ");
                 h.Expect("ENDED owner-disconnect");
                 h.Expect("STATE idle");
+
+                // The viewer's side is lost while it streams: the engine is stopped.
+                h.Say(Password);
+                uri = new Uri(h.Expect("URI ws://").Substring(4));
+                using (var c = new TcpClient())
+                {
+                    c.Connect(IPAddress.Loopback, uri.Port);
+                    var page = WsPeer.Connect(c.GetStream(), uri.AbsolutePath);
+                    page.Send("{\"type\":\"startSession\",\"peerId\":\"pc\"}");
+                    Next(page, "peer");
+                    h.Dispose();
+                    host.Printed(l => l == "ENGINE killed connection-lost");
+                }
             }
         }
 
@@ -167,15 +190,21 @@ namespace PcStreamSecure.Tests
             using (var h = new HelperProc(T.Dir()))
             {
                 host.Pair(h, "m", link => link.Replace(":" + host.Host.LanPort, ":" + lan.Port));
-                Apply(host, d => d.policy.reconnectSeconds = 30);
+                Apply(host, d => d.policy.reconnectSeconds = 10);
                 h.Say(Password);
                 string first = h.Expect("URI ws://");
+                h.Expect("FILES connected");
                 var session = host.Host.Gate.Current();
                 lan.Cut();
                 h.Expect(l => l == "URI ");
                 h.Expect("STATE reconnecting");
                 Assert.NotEqual(first, h.Expect("URI ws://"));
                 Assert.Equal(session.StartedUtc, host.Host.Gate.Current().StartedUtc);
+
+                // No dial gets through before the window closes: the session is over, its file link too.
+                lan.Dispose();
+                h.Expect("ERROR unreachable");
+                h.Expect("FILES off");
             }
         }
 

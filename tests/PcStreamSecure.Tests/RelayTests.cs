@@ -53,15 +53,19 @@ namespace PcStreamSecure.Tests
             using (var ws = new ClientWebSocket())
             {
                 string got = null;
-                relay.Files = st => { var b = new byte[5]; Wire(st, b); got = Encoding.ASCII.GetString(b); };
+                relay.Files = st => { var b = new byte[5]; Wire(st, b); got = Encoding.ASCII.GetString(b); st.Write(Encoding.ASCII.GetBytes("bye"), 0, 3); };
                 relay.Start();
                 ws.ConnectAsync(new System.Uri(Uri()), CancellationToken.None).Wait();
-                Func<string, Dictionary<string, object>> ask = text =>
+                Func<Dictionary<string, object>> receive = () =>
                 {
-                    ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
                     var buf = new byte[65536];
                     var r = ws.ReceiveAsync(buf, CancellationToken.None).Result;
                     return (Dictionary<string, object>)Sec.Json.DeserializeObject(Encoding.UTF8.GetString(buf, 0, r.Count));
+                };
+                Func<string, Dictionary<string, object>> ask = text =>
+                {
+                    ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                    return receive();
                 };
                 object[] producers = null;
                 T.Until(() => (producers = (object[])ask("{\"type\":\"list\"}")["producers"]).Length == 1);
@@ -72,6 +76,11 @@ namespace PcStreamSecure.Tests
                     WebSocketMessageType.Text, true, CancellationToken.None).Wait();
                 T.Until(() => got != null);
                 Assert.Equal("hello", got);
+
+                // The files side's last write, short of a whole batch, goes out before the tunnel ends.
+                Dictionary<string, object> m;
+                do m = receive(); while (Frame.Str(m, "type") != "peer" && Frame.Str(m, "type") != "endSession");
+                Assert.Equal("bye", Encoding.ASCII.GetString(Convert.FromBase64String(Frame.Str(m, "x"))));
             }
         }
 
