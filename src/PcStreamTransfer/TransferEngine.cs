@@ -321,9 +321,10 @@ namespace PcStreamTransfer
                 if (t.Pulled)
                 {
                     // Pull resume: the asker re-pulls and we re-serve, but only while the
-                    // sharer still allows downloading. Otherwise it is over.
+                    // sharer still allows downloading and still shares every file's folder.
+                    // Otherwise it is over.
                     var rules = Rules(c);
-                    if (rules == null || !rules.download) { t.State = TState.Cancelled; t.Error = "No longer allowed."; DeleteSendState(t); continue; }
+                    if (rules == null || !rules.download || t.Sources.Any(p => PathRules.Refuse(rules, p) != null)) { t.State = TState.Cancelled; t.Error = "No longer allowed."; DeleteSendState(t); continue; }
                 }
                 t.Resumes++;
                 StartOutgoing(t, c);
@@ -754,7 +755,8 @@ namespace PcStreamTransfer
                 {
                     c.Json(new Dictionary<string, object> { { "t", "fail" }, { "id", t.Id }, { "i", i }, { "err", err } });
                     // Count it now: the drain below can end before the other side's "result" arrives.
-                    t.Results[i] = false; t.Error = err; t.FilesFailed++; Notify();
+                    // Whichever of the two comes first counts it.
+                    if (t.Results.TryAdd(i, false)) t.FilesFailed++; t.Error = err; Notify();
                 }
             }
 
@@ -879,7 +881,8 @@ namespace PcStreamTransfer
             // Only a confirmed file goes into the send journal, and it is never sent again on
             // resume.
             if (ok) { t.DoneFiles.Add(i); File.AppendAllText(SendJournal(t.Id), i + "\n"); t.FilesOk++; }
-            else { t.Aborted[i] = true; t.FilesFailed++; t.Error = err; }
+            // A file this side already failed and counted is not counted again.
+            else { t.Aborted[i] = true; if (t.Results.TryAdd(i, false)) t.FilesFailed++; t.Error = err; }
             t.Results[i] = ok;
             Notify();
         }
@@ -1141,6 +1144,7 @@ namespace PcStreamTransfer
             ClosePart(t, false);
             bool old; t.Aborted.TryRemove(i, out old);
 
+            FileStream fs = null, side = null;
             try
             {
                 string part = PartPath(t, i, true);
@@ -1149,13 +1153,12 @@ namespace PcStreamTransfer
                     if (!File.Exists(L(part)) || new System.IO.FileInfo(L(part)).Length < offset)
                         throw new ProtocolError("resume offset beyond the data on disk");
                 }
-                var fs = new FileStream(L(part), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
+                fs = new FileStream(L(part), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
                 // Cuts the part file back to the offset, so any tail written after the last chunk
                 // that is known good is dropped and rewritten.
                 fs.SetLength(offset);
                 fs.Seek(offset, SeekOrigin.Begin);
 
-                FileStream side = null;
                 if (f.s > 4194304)
                 {
                     Directory.CreateDirectory(Path.Combine(recvDir, t.Id));
@@ -1169,6 +1172,9 @@ namespace PcStreamTransfer
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
+                // Streams opened before the failure are not held by t yet.
+                if (side != null) side.Dispose();
+                if (fs != null) fs.Dispose();
                 ClosePart(t, false);
                 Result(c, t, i, false, ex.Message);
             }
@@ -1192,7 +1198,11 @@ namespace PcStreamTransfer
             // Chunks must arrive in order for the file opened by "start". Any gap, repeat or
             // overrun of the manifest size ends the connection.
             if (t.Cur != index || offset != t.Pos || index < 0 || index >= t.FileCount || offset + n > t.M.files[index].s)
+            {
+                // A cancel on another thread may have aborted the file since the check above.
+                if (t.Aborted.ContainsKey(index)) return;
                 throw new ProtocolError("chunk out of order");
+            }
 
             var sha = Wire.Sha256(b, 60, n);
             bool same = true;
@@ -1235,7 +1245,11 @@ namespace PcStreamTransfer
         void OnEnd(Conn c, Transfer t, int i, string sha)
         {
             if (t.Aborted.ContainsKey(i)) return;
-            if (t.Cur != i || t.Pos != t.M.files[i].s) throw new ProtocolError("file ended early");
+            if (t.Cur != i || t.Pos != t.M.files[i].s)
+            {
+                if (t.Aborted.ContainsKey(i)) return;
+                throw new ProtocolError("file ended early");
+            }
             string part = t.CurPart;
             ClosePart(t, false);
 
@@ -1302,8 +1316,8 @@ namespace PcStreamTransfer
             catch (ConnectionLost) { }
 
             // The transfer ends only when every file has a result. It is Done only if all
-            // succeeded.
-            if (t.Results.Count >= t.FileCount)
+            // succeeded. A cancelled one stays cancelled.
+            if (t.Results.Count >= t.FileCount && t.State != TState.Cancelled)
             {
                 if (t.Results.Values.All(v => v))
                 { t.State = TState.Done; DeleteRecvState(t); Record("files-received", c.DeviceId, RunText(t, Interlocked.Read(ref t.ChunkBytesReceived))); }  // sender's device

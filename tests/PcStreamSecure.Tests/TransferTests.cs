@@ -255,6 +255,16 @@ namespace PcStreamSecure.Tests
             Assert.Equal("r1", offer["pull"]);
             Assert.Equal(id, Wire.Json.Deserialize<Manifest>((string)offer["m"]).id);
             Assert.Single(asked);
+
+            // The owner stops sharing the folder before the asker comes back: the download is over.
+            l.cut();
+            T.Until(() => e.Pc.Find(id).State == TState.Interrupted && !e.Pc.Find(id).Worker);
+            e.Rules.roots.Clear();
+            var back = T.TlsLink(e.PcId);
+            new Thread(() => e.Pc.RunConnection(back.pc, e.Rules.id)) { IsBackground = true }.Start();
+            new RawPeer(back.device);
+            T.Until(() => e.Pc.Find(id).State != TState.Interrupted);
+            Assert.Equal(TState.Cancelled, e.Pc.Find(id).State);
         }
     }
 }
