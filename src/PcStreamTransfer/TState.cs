@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-
 namespace PcStreamTransfer {
     /// <summary>
     /// Snapshot sends these names lower-cased, so renaming one changes the wire text.
