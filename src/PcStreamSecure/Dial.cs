@@ -193,11 +193,11 @@ namespace PcStreamSecure {
             // The current session's transport; peer frames go only to it.
             MessageStream cur = null; string curSid = null;
             // A shared stop flag for the reader; the close action and every failure exit clear it.
-            bool[] keep = new[] { true };
+            bool keep = true;
             new System.Threading.Thread(delegate() {
                 var buf = new byte[262144];
                 try {
-                    while (keep[0] && ws.State == WebSocketState.Open) {
+                    while (keep && ws.State == WebSocketState.Open) {
                         var msg = new MemoryStream();
                         WebSocketReceiveResult r;
                         do {
@@ -238,7 +238,7 @@ namespace PcStreamSecure {
             var until = Environment.TickCount + 8000;
             while (Environment.TickCount - until < 0) { var f = next(500);
                 // An update notice stops the dial at once.
-                if (AppVersion.IsUpdate(f)) { AppVersion.Need(f); keep[0] = false; try { ws.Abort(); } catch (ObjectDisposedException) { } throw new Refused("update"); }
+                if (AppVersion.IsUpdate(f)) { AppVersion.Need(f); keep = false; try { ws.Abort(); } catch (ObjectDisposedException) { } throw new Refused("update"); }
                 // Stops at the first list answer; if no list arrives within 8 s, ids stays empty.
                 if (f != null && Frame.Str(f, "type") == "list") { foreach (object o in (object[])f["producers"]) ids.Add(Frame.Str((Dictionary<string, object>)o, "id")); break; } }
             // Try each producer and let the certificate sort out which one is
@@ -262,13 +262,13 @@ namespace PcStreamSecure {
                     var ssl = BcTls.Secure(st, DeviceConfig.IdentityFile, pin);
                     cap.Dispose();
                     // Closing aborts the socket and stops the reader thread.
-                    return new SslHolder { Stream = ssl, Close = delegate() { keep[0] = false; try { ws.Abort(); } catch (ObjectDisposedException) { } } };
+                    return new SslHolder { Stream = ssl, Close = delegate() { keep = false; try { ws.Abort(); } catch (ObjectDisposedException) { } } };
                 } catch (Exception e) { cap.Dispose();
                     // Only pin mismatches are remembered. Other failures just end that session and
                     // move to the next producer.
                     if (BcTls.IsPinMismatch(e)) last = e; S(new Dictionary<string, object>{ { "type", "endSession" }, { "sessionId", sid } }); cur = null; }
             }
-            keep[0] = false; try { ws.Abort(); } catch (ObjectDisposedException) { }
+            keep = false; try { ws.Abort(); } catch (ObjectDisposedException) { }
             // A pin mismatch reports bad-server, even when other producers failed for other
             // reasons.
             if (last != null) throw new Refused("bad-server");
@@ -286,7 +286,7 @@ namespace PcStreamSecure {
                     raw = Direct(cfg.lan);
                     var h = new SslHolder { Stream = BcTls.Secure(raw, DeviceConfig.IdentityFile, cfg.hostId) };
                     // The holder owns the raw TCP stream under the TLS layer.
-                    var s = raw; h.Close = delegate() { s.Close(); };
+                    h.Close = delegate() { raw.Close(); };
                     lan = true; return h;
                 } catch (Exception e) {
                     // A wrong certificate on the LAN counts toward bad-server, just like one

@@ -15,7 +15,7 @@ namespace PcStreamSecure
     /// </summary>
     public static class SecurityApply
     {
-        public static string Write(string stateDir, ApplyPayload p) { string s; return Write(stateDir, p, out s); }
+        public static string Write(string stateDir, ApplyPayload p) { return Write(stateDir, p, out _); }
 
         public static string Write(string stateDir, ApplyPayload p, out string sha256)
         {

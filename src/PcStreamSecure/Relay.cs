@@ -192,8 +192,7 @@ namespace PcStreamSecure
                     // A duplicate id, or a ninth tunnel, is ignored without sending endSession.
                     if (tunnels.Count >= MaxTunnels || tunnels.ContainsKey(sid)) return;
                     st = new MessageStream(delegate(byte[] b) {
-                        try { Send(new Dictionary<string, object> { { "type", "peer" }, { "sessionId", sid }, { "x", Convert.ToBase64String(b) } }); }
-                        catch (IOException) { throw; }
+                        Send(new Dictionary<string, object> { { "type", "peer" }, { "sessionId", sid }, { "x", Convert.ToBase64String(b) } });
                     });
                     // The tunnel is registered before Route starts, so peer messages that arrive
                     // right after startSession find it.

@@ -1140,7 +1140,7 @@ namespace PcStreamTransfer
             if (offset < 0 || offset > f.s || offset % 4194304 != 0)
                 throw new ProtocolError("bad resume offset");
             ClosePart(t, false);
-            bool old; t.Aborted.TryRemove(i, out old);
+            t.Aborted.TryRemove(i, out _);
 
             FileStream fs = null, side = null;
             try
