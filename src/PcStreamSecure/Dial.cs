@@ -279,7 +279,7 @@ namespace PcStreamSecure {
         /// each relay host in turn.</summary>
         public static SslHolder Open(DeviceConfig cfg, out bool lan) {
             lan = false;
-            Exception lastErr = null; bool offlineSeen = false;
+            Exception lastErr = null; bool wrongPcSeen = false;
             if (cfg.lan.Length > 0) {
                 Stream raw = null;
                 try {
@@ -291,7 +291,7 @@ namespace PcStreamSecure {
                 } catch (Exception e) {
                     // A wrong certificate on the LAN counts toward bad-server, just like one
                     // behind the relay.
-                    lastErr = e; if (BcTls.IsPinMismatch(e)) offlineSeen = true;
+                    lastErr = e; if (BcTls.IsPinMismatch(e)) wrongPcSeen = true;
                     try { if (raw != null) raw.Close(); } catch { }
                 }
             }
@@ -300,12 +300,12 @@ namespace PcStreamSecure {
                 if (cfg.room.Length > 0) {
                     try { return ThroughRelay("wss://" + host + "/ws/" + cfg.room, cfg.hostId); }
                     catch (Refused x) when (x.Why == "update") { throw; }
-                    catch (Refused) { offlineSeen = true; }
+                    catch (Refused) { wrongPcSeen = true; }
                     catch (Exception e) { lastErr = e; }
                 }
             }
             // A certificate mismatch anywhere outranks plain connection errors.
-            if (offlineSeen) throw new Refused("bad-server");
+            if (wrongPcSeen) throw new Refused("bad-server");
             throw new IOException("Cannot reach your PC." + (lastErr != null ? " " + lastErr.GetType().Name + ": " + lastErr.Message : ""));
         }
     }

@@ -511,8 +511,8 @@ namespace PcStreamSecure
                         // producer, echoes the roles to the engine, and starts any session held
                         // while waiting.
                         engineRegistered = true;
-                        Live dv; lock (gate) dv = live;
-                        if (dv != null) Send(dv, "sig", "m", new Dictionary<string, object>
+                        Live current; lock (gate) current = live;
+                        if (current != null) Send(current, "sig", "m", new Dictionary<string, object>
                         {
                             { "type", "peerStatusChanged" }, { "peerId", "pc" },
                             { "roles", new[] { "producer" } }, { "meta", new Dictionary<string, object>
@@ -522,8 +522,8 @@ namespace PcStreamSecure
                         { { "type", "peerStatusChanged" }, { "peerId", "engine" },
                           { "roles", m.ContainsKey("roles") ? m["roles"] : new object[0] },
                           { "meta", m.ContainsKey("meta") ? m["meta"] : null } }));
-                        Live w; lock (gate) w = live;
-                        if (w != null && w.StartWaitSince >= 0) StartHeld(w);
+                        Live held; lock (gate) held = live;
+                        if (held != null && held.StartWaitSince >= 0) StartHeld(held);
                         continue;
                     }
                     // Only peer and endSession messages are forwarded to the viewer; the engine's

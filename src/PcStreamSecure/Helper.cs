@@ -107,9 +107,9 @@ namespace PcStreamSecure {
             var c = DeviceConfig.Parse(link);
             if (c == null) { op.Say("ERROR bad-link"); op.Say(Idle()); return; }
             op.Say("STATE dialing 1");
-            bool st;
+            bool lan;
             DeviceDial.SslHolder h;
-            try { h = DeviceDial.Open(c, out st); }
+            try { h = DeviceDial.Open(c, out lan); }
             catch (Refused e) { op.Say("ERROR " + e.Why); op.Say(Idle()); return; }
             catch (Exception e) { Note(e, "pair dial"); op.Say("ERROR unreachable"); op.Say(Idle()); return; }
             op.Conn = h;
@@ -131,11 +131,11 @@ namespace PcStreamSecure {
             if (cfg == null) { op.Say("ERROR not-paired"); op.Say(Idle()); return; }
             bool reconnecting = false; long reconnectUntil = 0;
             while (!op.Cancelled) {
-                DeviceDial.SslHolder h = null; bool stun = false; int tried = 1;
+                DeviceDial.SslHolder h = null; bool lan = false; int tried = 1;
                 // Strictly one connection at a time, per the ticket contract.
                 while (h == null) {
                     if (!op.Say(reconnecting ? "STATE reconnecting" : "STATE dialing " + tried)) return;
-                    try { h = DeviceDial.Open(cfg, out stun); }
+                    try { h = DeviceDial.Open(cfg, out lan); }
                     catch (Refused e) { op.Say("URI "); op.Say("ERROR " + e.Why); op.Say(Idle()); return; }
                     catch (Exception e) {
                         if (tried == 1) Note(e, "dial");
@@ -153,11 +153,11 @@ namespace PcStreamSecure {
                 op.Conn = h;
                 if (op.Cancelled) { h.Shut(); return; }
                 // STUN is UDP media. Through a relay there is no local candidate list.
-                op.Say("STUN " + (stun || cfg.stun.Length == 0 ? "NULL" : "stun://" + cfg.stun));
+                op.Say("STUN " + (lan || cfg.stun.Length == 0 ? "NULL" : "stun://" + cfg.stun));
                 Tunnel t = null;
                 if (ticket.Length > 0) {
                     try { t = Tunnel.Resume(h.Stream, ticket); }
-                    catch (Refused) { t = null; ticket = ""; h.Shut(); if (op.Cancelled) break; h = DeviceDial.Open(cfg, out stun); op.Conn = h; }
+                    catch (Refused) { t = null; ticket = ""; h.Shut(); if (op.Cancelled) break; h = DeviceDial.Open(cfg, out lan); op.Conn = h; }
                 }
                 if (t == null) {
                     if (string.IsNullOrEmpty(password)) { h.Shut(); op.Say("URI "); op.Say("ERROR need-password"); op.Say(Idle()); return; }

@@ -35,7 +35,7 @@ namespace PcStreamSecure
 
         public Relay(Gate gate, string[] uris) { this.gate = gate; this.uris = uris; }
         public volatile string Status = "Off";
-        long lastListAnswer;            // when the server last sent anything: a message, or the answer to a ping or a list
+        long lastHeard;                 // when the server last sent anything: a message, or the answer to a ping or a list
         volatile bool updateWanted;     // the server wants a newer build - wait much longer before trying again
         bool listTried;                 // a list is asked once after the server has been quiet for two minutes
 
@@ -87,7 +87,7 @@ namespace PcStreamSecure
                 var buf = new byte[256 * 1024];
                 // The idle clock restarts on every connection, so the silence of an earlier server
                 // does not count here.
-                lastListAnswer = Environment.TickCount;
+                lastHeard = Environment.TickCount;
                 int nextPing = Environment.TickCount + 60000;
 
                 while (ws.State == WebSocketState.Open && !stop && gate.InternetAllowed) {
@@ -105,14 +105,14 @@ namespace PcStreamSecure
                             if (Environment.TickCount - nextPing > 0) { nextPing = Environment.TickCount + 60000; SendRaw("ping"); }
                             // listTried keeps the list from being resent every second. A pong or a
                             // list answer clears it again.
-                            if (Environment.TickCount - lastListAnswer > 120 * 1000 && !listTried) { listTried = true; Send(new Dictionary<string, object> { { "type", "list" } }); }
+                            if (Environment.TickCount - lastHeard > 120 * 1000 && !listTried) { listTried = true; Send(new Dictionary<string, object> { { "type", "list" } }); }
                             // Throwing ends RunOnce and the using disposes the socket; Loop then
                             // drops every tunnel and moves on to the next address.
-                            if (Environment.TickCount - lastListAnswer > LinkIdle * 1000) throw new IOException("the server stopped answering");
+                            if (Environment.TickCount - lastHeard > LinkIdle * 1000) throw new IOException("the server stopped answering");
                         }
                         r = t.Result;
                         // Whatever arrives shows the server is still there, however busy the link.
-                        lastListAnswer = Environment.TickCount;
+                        lastHeard = Environment.TickCount;
                         if (r.MessageType == WebSocketMessageType.Close) return;
                         ms.Write(buf, 0, r.Count);
                         // A message over 512 KiB drops the whole connection, not just that
@@ -173,7 +173,7 @@ namespace PcStreamSecure
         void OnMessage(string text) {
             // A pong and a list answer both count as the server answering, and both re-arm the
             // one-time list request.
-            if (text == "pong") { lastListAnswer = Environment.TickCount; listTried = false; return; }
+            if (text == "pong") { lastHeard = Environment.TickCount; listTried = false; return; }
             Dictionary<string, object> m;
             try { m = Sec.Json.DeserializeObject(text) as Dictionary<string, object>; }
             catch (ArgumentException) { return; }
@@ -184,7 +184,7 @@ namespace PcStreamSecure
             // Nothing here sets updateWanted back to false, so from now on every retry waits ten
             // minutes.
             if (AppVersion.IsUpdate(m)) { updateWanted = true; Status = "Update Sila to use it away from home"; AppVersion.Need(m); return; }
-            if (type == "list") { lastListAnswer = Environment.TickCount; listTried = false; return; }
+            if (type == "list") { lastHeard = Environment.TickCount; listTried = false; return; }
 
             if (type == "startSession" && sid.Length > 0) {
                 MessageStream st;
