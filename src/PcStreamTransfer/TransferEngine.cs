@@ -330,7 +330,7 @@ namespace PcStreamTransfer
 
             // Room for one 60-byte chunk prefix plus one 4 MiB chunk, the most a sender puts in
             // one frame. It is reused for every chunk on this connection.
-            var pay = new byte[60 + 4194304];
+            var pay = new byte[60 + Wire.MaxChunk];
             try
             {
                 while (true)
@@ -734,7 +734,7 @@ namespace PcStreamTransfer
             Notify();
 
             byte[] id = HexBytes(t.Id);
-            var buf = new byte[4194304];
+            var buf = new byte[Wire.MaxChunk];
 
             for (int i = 0; i < t.FileCount; i++)
             {
@@ -799,9 +799,9 @@ namespace PcStreamTransfer
                 // off = 12582912.
                 for (int k = 0; k < haveChunks; k++)
                 {
-                    int n = ReadFull(fs, buf, 4194304);
+                    int n = ReadFull(fs, buf, Wire.MaxChunk);
                     t.Cts.Token.ThrowIfCancellationRequested();
-                    if (n != 4194304) break;
+                    if (n != Wire.MaxChunk) break;
                     var got = Wire.Sha256(buf, 0, n);
                     bool same = true;
                     for (int j = 0; j < 32 && same; j++) same = got[j] == hashes[k * 32 + j];
@@ -823,7 +823,7 @@ namespace PcStreamTransfer
                     // without an "end" for it.
                     if (t.Aborted.ContainsKey(i)) return;
                     if (c.Dead) throw new ConnectionLost();
-                    int n = ReadFull(fs, buf, (int)Math.Min(4194304, f.s - off));
+                    int n = ReadFull(fs, buf, (int)Math.Min(Wire.MaxChunk, f.s - off));
                     if (n <= 0) throw new SourceChanged();
                     whole.AppendData(buf, 0, n);
                     var sha = Wire.Sha256(buf, 0, n);
@@ -1057,7 +1057,7 @@ namespace PcStreamTransfer
                 {
                     have[i.ToString()] = Convert.ToBase64String(hs);
                     // Bytes already on disk count against the space still needed.
-                    reserveCredit += (hs.Length / 32) * 4194304L;
+                    reserveCredit += (hs.Length / 32) * (long)Wire.MaxChunk;
                 }
             }
             foreach (int i in t.DoneFiles) { reserveCredit += t.M.files[i].s; t.Results[i] = true; }
@@ -1105,19 +1105,19 @@ namespace PcStreamTransfer
                 long have = new System.IO.FileInfo(L(part)).Length;
                 // Counts only chunks that have both a stored hash and a full 4 MiB on disk.
                 // Example: a 96-byte sidecar and a 10 MiB part give min(3, 2) = 2.
-                int good = (int)Math.Min(all.Length / 32, have / 4194304);
+                int good = (int)Math.Min(all.Length / 32, have / Wire.MaxChunk);
                 if (good > 0)
                 {
                     using (var fs = new FileStream(L(part), FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        var buf = new byte[4194304];
+                        var buf = new byte[Wire.MaxChunk];
                         // Only the last counted chunk is hashed again. It is the one most likely
                         // cut short by a crash, and rereading every chunk would cost a full read
                         // of the file.
-                        fs.Seek((long)(good - 1) * 4194304, SeekOrigin.Begin);
-                        int n = ReadFull(fs, buf, 4194304);
+                        fs.Seek((long)(good - 1) * Wire.MaxChunk, SeekOrigin.Begin);
+                        int n = ReadFull(fs, buf, Wire.MaxChunk);
                         var got = Wire.Sha256(buf, 0, n);
-                        bool same = n == 4194304;
+                        bool same = n == Wire.MaxChunk;
                         for (int j = 0; j < 32 && same; j++) same = got[j] == all[(good - 1) * 32 + j];
                         if (!same) good--;      // the last chunk did not survive; refetch one
                     }
@@ -1137,7 +1137,7 @@ namespace PcStreamTransfer
             if (t.Dest.Length == 0 || i < 0 || i >= t.FileCount || t.DoneFiles.Contains(i))
                 throw new ProtocolError("start for a file that was not accepted");
             var f = t.M.files[i];
-            if (offset < 0 || offset > f.s || offset % 4194304 != 0)
+            if (offset < 0 || offset > f.s || offset % Wire.MaxChunk != 0)
                 throw new ProtocolError("bad resume offset");
             ClosePart(t, false);
             t.Aborted.TryRemove(i, out _);
@@ -1157,12 +1157,12 @@ namespace PcStreamTransfer
                 fs.SetLength(offset);
                 fs.Seek(offset, SeekOrigin.Begin);
 
-                if (f.s > 4194304)
+                if (f.s > Wire.MaxChunk)
                 {
                     Directory.CreateDirectory(Path.Combine(recvDir, t.Id));
                     side = new FileStream(SideFile(t.Id, i), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
                     // The hash sidecar keeps one hash per whole chunk before the offset.
-                    side.SetLength(offset / 4194304 * 32);
+                    side.SetLength(offset / Wire.MaxChunk * 32);
                     side.Seek(0, SeekOrigin.End);
                 }
 
